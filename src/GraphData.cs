@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 

@@ -4,7 +4,6 @@ using Android.Content.PM;
 using Android.OS;
 using Com.Tencent.MM.Opensdk.Openapi;
 using Com.Tencent.MM.Opensdk.Modelmsg;
-using Com.Tencent.MM.Opensdk.Modelpay;
 using Com.Tencent.MM.Opensdk.Modelbase;
 using Com.Tencent.MM.Opensdk.Modelbiz;
 

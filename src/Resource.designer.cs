@@ -1,7 +1,6 @@
 using System.CodeDom.Compiler;
 
 namespace Tangram {
-    [GeneratedCode("Xamarin.Android.Build.Tasks", "13.1.99.67")]
     public partial class Resource {
         static Resource() {
             global::Android.Runtime.ResourceIdManager.UpdateIdValues();

@@ -9,6 +9,8 @@ using System.Linq;
 using System.Reflection.PortableExecutable;
 using System.Security.Cryptography;
 using Polygon = Microsoft.Maui.Controls.Shapes.Polygon;
+using Path = Microsoft.Maui.Controls.Shapes.Path;
+using FillRule = Clipper2Lib.FillRule;
 
 namespace Tangram;
 

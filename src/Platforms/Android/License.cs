@@ -1,7 +1,4 @@
 using Android.OS;
-using Android.Security;
-using Java.Security;
-using Java.Util;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;

@@ -5,8 +5,6 @@ using Com.Tencent.MM.Opensdk.Modelmsg;
 using Com.Tencent.MM.Opensdk.Modelbiz;
 using Com.Tencent.MM.Opensdk.Openapi;
 using Java.Lang;
-using Java.Net;
-using Java.Util;
 
 
 namespace Tangram.Platforms.Android
