@@ -1,5 +1,5 @@
 // Stand-in for the Android device under MAUI's platform services: storage, settings, app package
-// files, file picker, share sheet, main thread and dispatcher. MAUI's platform build installs its own
+// files, file picker (FilePicker.cs), share sheet, main thread and dispatcher. MAUI's platform build installs its own
 // services; their setters are internal, so this installs these through reflection.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -54,7 +54,6 @@ namespace StandIn
             DispatcherProvider.SetCurrent(new PhoneDispatcherProvider(Loop));
             SetDefault(typeof(FileSystem), "SetCurrent", this);
             SetDefault(typeof(Preferences), "SetDefault", this);
-            SetDefault(typeof(FilePicker), "SetDefault", this);
             SetDefault(typeof(Share), "SetDefault", this);
             typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .Invoke(null, new object[] { (Func<bool>)(() => Loop.IsMainThread), (Action<Action>)Loop.Post });
@@ -131,12 +130,6 @@ namespace StandIn
         {
             string path = Phone.Current.Ask("[file picker] type a file path (empty line cancels)");
             return Task.FromResult(string.IsNullOrEmpty(path) ? null : new FileResult(Path.GetFullPath(path)));
-        }
-
-        public async Task<IEnumerable<FileResult>> PickMultipleAsync(PickOptions options = null)
-        {
-            var result = await PickAsync(options);
-            return result == null ? Array.Empty<FileResult>() : new[] { result };
         }
 
         // Share sheet: the file is copied to the device's outbox.

@@ -392,7 +392,7 @@ namespace StandIn
             var center = Bounds(shape).Center;
             return $"piece {kind} at {shape.X:0.##},{shape.Y:0.##} size {shape.Width:0.##}x{shape.Height:0.##} rotation {shape.Rotation:0.##}"
                 + (shape.RotationX == 180 ? " flipped" : "") + $" fill {fill}"
-                + (shape.Scale != 1 ? " (tray)" : "") + (shape.StrokeDashArray?.Count > 0 ? " (outline)" : "")
+                + (shape.GestureRecognizers.Any() ? " (tray)" : "") + (shape.StrokeDashArray?.Count > 0 ? " (outline)" : "")
                 + $" centre on screen {center.X:0.#},{center.Y:0.#}";
         }
 
