@@ -364,6 +364,7 @@ public partial class MainPage : ContentPage
             {
                 // originalFileName->prefixFileName
                 Dictionary<string, string> nameMap = new Dictionary<string, string>();
+                Exception failure = null;
                 // First pass: each .tangram entry is given a new name, checked in the temp folder
                 // and only then copied into the data folder. The first invalid entry stops the
                 // loop, but designs already copied stay imported and are counted.
@@ -374,10 +375,6 @@ public partial class MainPage : ContentPage
                         // Strips the 8-character ".tangram" suffix, so "cat.tangram" becomes
                         // "cat", before deriving the stored name.
                         string prefixFileName = Util.GenerateTangramFileName(entry.Name.Remove(entry.Name.Length - 8));
-                        // Records which PNG entry belongs to the renamed design, so the second
-                        // pass can store it under the matching name. An entry name that appears
-                        // twice makes Add throw, and the import then ends as a failure.
-                        nameMap.Add(entry.Name.Remove(entry.Name.Length - 8) + ".png", prefixFileName + ".png");
                         string tempPath = Path.Combine(GraphData.TEMP_FOLDER, prefixFileName + ".tangram");
                         entry.ExtractToFile(tempPath, true);
                         try
@@ -396,13 +393,18 @@ public partial class MainPage : ContentPage
                         }
                         catch (Exception exc)
                         {
-                            throw new Exception(Util.LOC("Error"), exc);
+                            failure = new Exception(Util.LOC("Error"), exc);
+                            break;
                         }
                         String RealFilePath = Path.Combine(GraphData.DATA_FOLDER, prefixFileName + ".tangram");
                         // Unlike the temp extraction, this does not overwrite, so an existing file
                         // with the same name raises an error and ends the import.
                         entry.ExtractToFile(RealFilePath);
                         count += 1;
+                        // Records which PNG entry belongs to the copied design, so the second
+                        // pass can store it under the matching name. An entry name that appears
+                        // twice makes Add throw, and the import then ends as a failure.
+                        nameMap.Add(entry.Name.Remove(entry.Name.Length - 8) + ".png", prefixFileName + ".png");
                         Action action = new Action
                         {
                             type = Action.ActionType.Add,
@@ -413,8 +415,8 @@ public partial class MainPage : ContentPage
                     }
                 }
 
-                // Second pass: the thumbnails are stored under the mapped names. It is reached
-                // only when every design entry passed the check.
+                // Second pass: the thumbnails of the copied designs are stored under the mapped
+                // names, also when a later design failed the check, so that those are shown.
                 foreach (ZipArchiveEntry entry in achive.Entries)
                 {
                     if (nameMap.Keys.Contains(entry.Name))
@@ -422,6 +424,10 @@ public partial class MainPage : ContentPage
                         String RealFilePath = Path.Combine(GraphData.DATA_FOLDER, nameMap[entry.Name]);
                         entry.ExtractToFile(RealFilePath, true);
                     }
+                }
+                if (failure != null)
+                {
+                    throw failure;
                 }
             }
         }
