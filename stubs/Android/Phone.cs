@@ -211,6 +211,7 @@ namespace StandIn
                 Pan(sender).SendPan(sender, n[2] * i / steps, n[3] * i / steps, id);
             }
             Frame();
+            Say("[drag] before the finger lifts:" + Environment.NewLine + Screen());
             sender = PanTarget(sender);
             Pan(sender).SendPanCompleted(sender, id);
         }
