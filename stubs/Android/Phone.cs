@@ -154,8 +154,7 @@ namespace StandIn
                 Say("[tap] nothing to tap there");
                 return;
             }
-            var found = Visible(CurrentPage).FirstOrDefault(e => NameOf(e) == target && (e is IButtonController || e is Switch || IsThumbnail(e)))
-                ?? CurrentPage.FindByName(target) as Switch;
+            var found = Visible(CurrentPage).FirstOrDefault(e => NameOf(e) == target && (e is IButtonController || e is Switch || IsThumbnail(e)));
             switch (found)
             {
                 case Switch toggle:
@@ -238,7 +237,6 @@ namespace StandIn
         // Layout: handlers for new elements, then measure and arrange at the screen size.
         public void LayoutPass()
         {
-            var context = window.Handler.MauiContext;
             Attach(window.Page);
             IView page = CurrentPage;
             page.Measure(ScreenWidth, ScreenHeight);
