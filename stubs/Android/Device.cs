@@ -1,6 +1,6 @@
 // Stand-in for the Android device under MAUI's platform services: storage, settings, app package
-// files, file picker (FilePicker.cs), share sheet, main thread and dispatcher. MAUI's platform build installs its own
-// services; their setters are internal, so this installs these through reflection.
+// files, file picker (FilePicker.cs), share sheet, main thread and dispatcher. MAUI's platform build
+// installs its own services; their setters are internal, so this installs these through reflection.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;

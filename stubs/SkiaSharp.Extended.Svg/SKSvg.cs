@@ -7,16 +7,13 @@ namespace SkiaSharp.Extended.Svg
         /// <summary>The SVG's view box, in its own units.</summary>
         public SKRect ViewBox { get; private set; }
 
-        public SKPicture Picture { get; private set; }
-
         public SKPicture Load(string filename)
         {
             var document = global::Svg.SvgDocument.Open<global::Svg.SvgDocument>(filename);
             var box = document.ViewBox;
             ViewBox = SKRect.Create(box.MinX, box.MinY, box.Width, box.Height);
             var svg = new global::Svg.Skia.SKSvg();
-            Picture = svg.Load(filename);
-            return Picture;
+            return svg.Load(filename);
         }
     }
 }
