@@ -1,7 +1,7 @@
 // Stand-in for the Android phone that runs the app: it starts the app as Android does when its icon
-// is tapped, gives the window and its elements handlers, lays the screen out after each input at a
-// fixed screen size, prints the screen, and takes taps, drags and back from commands on standard
-// input. Dialogs, prompts and the file picker are answered by the next line.
+// is tapped, gives the window and its elements handlers, lays the screen out after each input at the
+// screen size (400x800, or 800x400 turned), prints the screen, and takes taps, drags, turns and back
+// from commands on standard input. Dialogs, prompts and the file picker are answered by the next line.
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Animations;
@@ -12,8 +12,8 @@ namespace StandIn
 {
     public class Phone
     {
-        public const double ScreenWidth = 400;
-        public const double ScreenHeight = 800;
+        double screenWidth = 400;
+        double screenHeight = 800;
 
         public static Phone Current { get; private set; }
 
@@ -115,6 +115,9 @@ namespace StandIn
                     case "drag":
                         Drag(words.Length > 1 ? words[1] : "");
                         break;
+                    case "turn":
+                        (screenWidth, screenHeight) = (screenHeight, screenWidth);
+                        break;
                     case "back":
                         if (!((IWindow)window).BackButtonClicked() && CurrentPage == (window.Page as NavigationPage)?.RootPage)
                         {
@@ -123,7 +126,7 @@ namespace StandIn
                         }
                         break;
                     default:
-                        Say("commands: tap NAME | tap X Y | drag X Y DX DY | back");
+                        Say("commands: tap NAME | tap X Y | drag X Y DX DY | turn | back");
                         break;
                 }
             });
@@ -239,8 +242,8 @@ namespace StandIn
         {
             Attach(window.Page);
             IView page = CurrentPage;
-            page.Measure(ScreenWidth, ScreenHeight);
-            page.Arrange(new Rect(0, 0, ScreenWidth, ScreenHeight));
+            page.Measure(screenWidth, screenHeight);
+            page.Arrange(new Rect(0, 0, screenWidth, screenHeight));
         }
 
         void Attach(Element element)
