@@ -56,6 +56,9 @@ public partial class CreationPage : ContentPage
     private double offsetTotalX;
     private double offsetTotalY;
     private readonly double Sqrt2 = Math.Sqrt(2);
+    // The saved pieces are loaded at the first layout only; a later one, after the phone turns,
+    // keeps the board as it is.
+    private bool loaded;
 
     #endregion
 
@@ -184,10 +187,11 @@ public partial class CreationPage : ContentPage
         DisplayShapeTool(false);
         DisplayGraphTool(true);
 
-        if (Name!=null)
+        if (Name!=null && !loaded)
         {
             Load();
         }
+        loaded = true;
 	}
 
     protected override void OnDisappearing()

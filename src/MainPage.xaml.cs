@@ -111,10 +111,14 @@ public partial class MainPage : ContentPage
 
                         // The bytes are read into memory so the PNG file is not held open, and a
                         // later rename or delete of it does not conflict with the image. The
-                        // stream factory hands back this same stream.
-                        MemoryStream imageStream = new MemoryStream(File.ReadAllBytes(PNG_PATH));
-                        Util.GCImage(image);
-                        image.Source = ImageSource.FromStream(() => imageStream);
+                        // stream factory hands out a new stream over them each time. A design
+                        // without a PNG is shown without a picture.
+                        if (File.Exists(PNG_PATH))
+                        {
+                            byte[] imageBytes = File.ReadAllBytes(PNG_PATH);
+                            Util.GCImage(image);
+                            image.Source = ImageSource.FromStream(() => new MemoryStream(imageBytes));
+                        }
                         VerticalStackLayout stack = new VerticalStackLayout();
                         stack.HorizontalOptions = LayoutOptions.Center;
                         stack.Add(image);
@@ -144,11 +148,11 @@ public partial class MainPage : ContentPage
 
                                 foreach (var subItem in ((border.Content as VerticalStackLayout)).Children)
                                 {
-                                    if (subItem is Image image)
+                                    if (subItem is Image image && File.Exists(Path.Combine(GraphData.DATA_FOLDER, FILE_NAME + ".png")))
                                     {
-                                        MemoryStream imageStream = new MemoryStream(File.ReadAllBytes(Path.Combine(GraphData.DATA_FOLDER, FILE_NAME + ".png")));
+                                        byte[] imageBytes = File.ReadAllBytes(Path.Combine(GraphData.DATA_FOLDER, FILE_NAME + ".png"));
                                         Util.GCImage(image);
-                                        image.Source = ImageSource.FromStream(() => imageStream);
+                                        image.Source = ImageSource.FromStream(() => new MemoryStream(imageBytes));
                                     }
                                     else if (subItem is Label label)
                                     {

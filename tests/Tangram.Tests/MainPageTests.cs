@@ -32,6 +32,11 @@ public class MainPageTests
         Assert.Contains("[alert] 提示: 1 files are imported.", output);
         Assert.Contains("thumbnail 正方形 2", TestPhone.LastScreen(output));
         Assert.Equal("png", File.ReadAllText(Path.Combine(TestPhone.DataFolder, "正方形 2.png")));
+
+        // A design without its PNG is shown too, now and at the next start.
+        output = TestPhone.Run("tap import1.png", Package(("bare.tangram", Design)), "ok");
+        Assert.Contains("thumbnail bare", TestPhone.LastScreen(output));
+        Assert.Contains("thumbnail bare", TestPhone.Run());
     }
 
     [Fact]
@@ -111,5 +116,9 @@ public class MainPageTests
         Assert.StartsWith("== 圆和三角 ==", screen);
         Assert.Contains("piece path at 572,232 size 136x136 rotation 0 fill OrangeRed", screen);
         Assert.Contains("piece polygon(3) at 572,432 size 136x136 rotation 0 fill DarkOrange", screen);
+
+        // Turning the phone lays the page out again; the design keeps its two pieces.
+        screen = TestPhone.LastScreen(TestPhone.Run("tap 圆和三角", "turn", "turn"));
+        Assert.Equal(2, screen.Split('\n').Count(l => l.Contains("piece")));
     }
 }
