@@ -839,6 +839,7 @@ public partial class CreationPage : ContentPage
                 return;
             }
             btnLeftRotateShape.IsEnabled = false;
+            var shapeStruct = CurrentShape;
             var shape = CurrentShape.Shape;
             // Snaps a rotation that stopped mid-animation back down to a multiple of 45 before
             // stepping, so rotations stay on the 45 degree grid that the paths and SVG export
@@ -862,8 +863,9 @@ public partial class CreationPage : ContentPage
                     }
 
                     // Rotate regenerates the collision paths from the new Rotation and RotationX.
-                    // Snapping and overlap tests would use stale geometry without it.
-                    CurrentShape.Rotate();
+                    // Snapping and overlap tests would use stale geometry without it. It is the piece
+                    // that was tapped, even if another is selected by now.
+                    shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
                         btnLeftRotateShape.IsEnabled = true;
                     });
@@ -879,7 +881,7 @@ public partial class CreationPage : ContentPage
 					{
 						shape.Rotation = 0;
 					}
-					CurrentShape.Rotate();
+					shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
                         btnLeftRotateShape.IsEnabled = true;
                     });
@@ -888,6 +890,11 @@ public partial class CreationPage : ContentPage
 				);
 
 			}
+            else
+            {
+                // A flip is still turning the piece over: the tap is dropped.
+                btnLeftRotateShape.IsEnabled = true;
+            }
             Saved = false;
         }
     }
@@ -902,6 +909,7 @@ public partial class CreationPage : ContentPage
                 return;
             }
             btnRightRotateShape.IsEnabled = false;
+            var shapeStruct = CurrentShape;
 			var shape = CurrentShape.Shape;
             int ii = (int)(shape.Rotation / 45);
             if (shape.Rotation != 45 * ii)
@@ -917,7 +925,7 @@ public partial class CreationPage : ContentPage
 					{
 						shape.Rotation = 0;
 					}
-					CurrentShape.Rotate();
+					shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
                         btnRightRotateShape.IsEnabled = true;
                     });
@@ -934,7 +942,7 @@ public partial class CreationPage : ContentPage
 					{
 						shape.Rotation = 0;
 					}
-					CurrentShape.Rotate();
+					shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
                         btnRightRotateShape.IsEnabled = true;
                     });
@@ -943,6 +951,10 @@ public partial class CreationPage : ContentPage
 				);
 
 			}
+            else
+            {
+                btnRightRotateShape.IsEnabled = true;
+            }
 			Saved = false;
 		}
 	}
@@ -957,13 +969,14 @@ public partial class CreationPage : ContentPage
 			}
 			btnFlipShape.IsEnabled = false;
 
+            var shapeStruct = CurrentShape;
 			var shape = CurrentShape.Shape;
 
             if (shape.RotationX == 0)
             {
 				var task = shape.RotateXTo(180, 250).ContinueWith((t) => {
 					shape.RotationX = 180;
-					CurrentShape.Rotate();
+					shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
                         btnFlipShape.IsEnabled = true;
                     });
@@ -975,7 +988,7 @@ public partial class CreationPage : ContentPage
             {
 				var task = shape.RotateXTo(0, 250).ContinueWith((t) => {
 					shape.RotationX = 0;
-					currentShape.Rotate();
+					shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
                         btnFlipShape.IsEnabled = true;
                     });
