@@ -1529,7 +1529,7 @@ public partial class CreationPage : ContentPage
 
         // The file is read whole. The single Read call assumes the stream returns all bytes at
         // once, which holds for a local file of this size.
-        var stream = File.OpenRead(Path.Combine(GraphData.DATA_FOLDER, Name + ".tangram"));
+        using var stream = File.OpenRead(Path.Combine(GraphData.DATA_FOLDER, Name + ".tangram"));
         var data = new byte[stream.Length];
         stream.Read(data, 0, (int)stream.Length);
         stream.Close();
@@ -1628,12 +1628,14 @@ public partial class CreationPage : ContentPage
 
 		try
 		{
-			// Each companion file is moved on its own, and failures are ignored. A missing svg or
-			// png does not stop the others, and the name changes even if no file moved.
+			// The design file is moved first; when that fails the rename ends and the name stays.
+			// Each companion file is then moved on its own, and failures are ignored, so a missing
+			// svg or png does not stop the others.
 			File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".tangram"), Path.Combine(GraphData.DATA_FOLDER, newName2 + ".tangram"));
 		}
         catch
         {
+            return;
         }
         try
         {
@@ -1733,7 +1735,7 @@ public partial class CreationPage : ContentPage
         {
             // OpenWrite does not truncate, so SetLength after writing cuts off leftover bytes from
             // a longer earlier save.
-            var stream = File.OpenWrite(Path.Combine(GraphData.DATA_FOLDER, Name + ".tangram"));
+            using var stream = File.OpenWrite(Path.Combine(GraphData.DATA_FOLDER, Name + ".tangram"));
             var data = Encoding.UTF8.GetBytes(jsonString);
             stream.Write(data, 0, data.Length);
             stream.SetLength(data.Length);
@@ -1744,8 +1746,9 @@ public partial class CreationPage : ContentPage
             SaveIcon();
             Saved = true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            await DisplayAlert(Util.LOC("Error"), ex.Message, Util.LOC("OK"));
             return false;
         }
         return true;
