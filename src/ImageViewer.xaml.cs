@@ -42,6 +42,7 @@ public partial class ImageViewer : ContentPage
         var bitmap = new SKBitmap(5120, 5120, false);
         if (fit)
         {
+            bitmap.Dispose();
             if (svg.ViewBox.Size.Width > 0 && svg.ViewBox.Size.Height > 0)
                 bitmap = new SKBitmap((int)((svg.ViewBox.Size.Width)*4), (int)((svg.ViewBox.Size.Height)*4), false);
             else bitmap = new SKBitmap(1280, 1280, false);
@@ -60,8 +61,9 @@ public partial class ImageViewer : ContentPage
                     surface.DrawPicture(picture, new SKPoint(bitmap.Width / 8 - svg.ViewBox.Size.Width/2, bitmap.Height / 8 - svg.ViewBox.Size.Height/ 2));
         }
 
-        var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
 		File.WriteAllBytes(pngFilePath, data.ToArray());
+        bitmap.Dispose();
 	}
 
 	/// <summary>
@@ -82,10 +84,10 @@ public partial class ImageViewer : ContentPage
 		string pngFilePath = Path.Combine(GraphData.TEMP_FOLDER, name + ".png");
         SavePng(name, e.Value, fitSwitch.IsToggled, false, pngFilePath);
         // The bytes are copied into memory, so the next render can overwrite the same file while
-        // this image still shows.
-        MemoryStream imageStream = new MemoryStream(File.ReadAllBytes(pngFilePath));
+        // this image still shows; each load of the image gets a new stream over them.
+        byte[] imageBytes = File.ReadAllBytes(pngFilePath);
         Util.GCImage(image);
-		image.Source = ImageSource.FromStream(() => imageStream);
+		image.Source = ImageSource.FromStream(() => new MemoryStream(imageBytes));
         image.Unloaded += Image_Unloaded;
     }
 
@@ -93,9 +95,9 @@ public partial class ImageViewer : ContentPage
 	{
         string pngFilePath = Path.Combine(GraphData.TEMP_FOLDER, name + ".png");
         SavePng(name, colorSwitch.IsToggled, e.Value, false, pngFilePath);
-        MemoryStream imageStream = new MemoryStream(File.ReadAllBytes(pngFilePath));
+        byte[] imageBytes = File.ReadAllBytes(pngFilePath);
         Util.GCImage(image);
-        image.Source = ImageSource.FromStream(() => imageStream);
+        image.Source = ImageSource.FromStream(() => new MemoryStream(imageBytes));
         image.Unloaded += Image_Unloaded;
     }
 
