@@ -63,4 +63,14 @@ public class MainActivity : MauiAppCompatActivity
 		wxAPI = WXAPIFactory.CreateWXAPI(this, appId, true);
 		return wxAPI.RegisterApp(appId);
 	}
+	/// <summary>
+	/// Drops the subscriptions made in OnCreate, so a later activity is the only one to answer.
+	/// </summary>
+	protected override void OnDestroy()
+	{
+		MessagingCenter.Unsubscribe<object>(this, "Register");
+		MessagingCenter.Unsubscribe<object>(this, "Login");
+		MessagingCenter.Unsubscribe<object>(this, "Purchase");
+		base.OnDestroy();
+	}
 }

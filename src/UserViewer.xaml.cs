@@ -121,9 +121,10 @@ namespace Tangram
         private void WXLogin_Clicked(object sender, EventArgs e)
         {
             // Sends "Register" before "Purchase" to whatever subscribers are listening, then
-            // registers this page for "LoginSuccess".
+            // registers this page for "LoginSuccess", once however often the button is tapped.
             MessagingCenter.Send<object>(new object(), "Register");
             MessagingCenter.Send<object>(new object(), "Purchase");
+            MessagingCenter.Unsubscribe<object, string>(this, "LoginSuccess");
             MessagingCenter.Subscribe<object, string>(this, "LoginSuccess", (source, result) =>
             {
             }, null);

@@ -41,6 +41,11 @@ namespace Android.App
         protected virtual void OnCreate(Android.OS.Bundle savedInstanceState)
         {
         }
+
+        /// <summary>Called when the activity is finished; the stand-in phone never finishes it.</summary>
+        protected virtual void OnDestroy()
+        {
+        }
     }
 }
 
