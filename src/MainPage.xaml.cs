@@ -145,12 +145,13 @@ public partial class MainPage : ContentPage
                                 {
                                     FILE_NAME = action.newName;
                                 }
+                                string PNG_PATH = Path.Combine(GraphData.DATA_FOLDER, FILE_NAME + ".png");
 
                                 foreach (var subItem in ((border.Content as VerticalStackLayout)).Children)
                                 {
-                                    if (subItem is Image image && File.Exists(Path.Combine(GraphData.DATA_FOLDER, FILE_NAME + ".png")))
+                                    if (subItem is Image image && File.Exists(PNG_PATH))
                                     {
-                                        byte[] imageBytes = File.ReadAllBytes(Path.Combine(GraphData.DATA_FOLDER, FILE_NAME + ".png"));
+                                        byte[] imageBytes = File.ReadAllBytes(PNG_PATH);
                                         Util.GCImage(image);
                                         image.Source = ImageSource.FromStream(() => new MemoryStream(imageBytes));
                                     }
