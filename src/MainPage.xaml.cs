@@ -31,9 +31,9 @@ public partial class MainPage : ContentPage
         Title = Util.LOC("Tangram Studio");
         borderTapGesture.Tapped += OnBorderTapped;
 
-        TapGestureRecognizer flexLayoutteapGesture = new TapGestureRecognizer();
-        flexLayoutteapGesture.Tapped += OnFlexLayoutClicked;
-        this.flexLayout.GestureRecognizers.Add(flexLayoutteapGesture);
+        TapGestureRecognizer flexLayoutTapGesture = new TapGestureRecognizer();
+        flexLayoutTapGesture.Tapped += OnFlexLayoutClicked;
+        this.flexLayout.GestureRecognizers.Add(flexLayoutTapGesture);
         flexLayout.ChildAdded += FlexLayout_ChildAdded;
 
         // Keeps the newest thumbnails in view whenever the wrapped layout grows.
@@ -209,9 +209,9 @@ public partial class MainPage : ContentPage
             // Blocks on the async package read, because this runs from the constructor.
             using (var stream = FileSystem.OpenAppPackageFileAsync(ARCHIVE_PATH).Result)
             {
-                using (var achive = new ZipArchive(stream, ZipArchiveMode.Read))
+                using (var archive = new ZipArchive(stream, ZipArchiveMode.Read))
                 {
-                    achive.ExtractToDirectory(GraphData.DATA_FOLDER);
+                    archive.ExtractToDirectory(GraphData.DATA_FOLDER);
                 }
             }
         }
@@ -365,7 +365,7 @@ public partial class MainPage : ContentPage
             {
                 throw new Exception("file too large");
             }
-            using (var achive = new ZipArchive(stream, ZipArchiveMode.Read))
+            using (var archive = new ZipArchive(stream, ZipArchiveMode.Read))
             {
                 // originalFileName->prefixFileName
                 Dictionary<string, string> nameMap = new Dictionary<string, string>();
@@ -373,7 +373,7 @@ public partial class MainPage : ContentPage
                 // First pass: each .tangram entry is given a new name, checked in the temp folder
                 // and only then copied into the data folder. The first invalid entry stops the
                 // loop, but designs already copied stay imported and are counted.
-                foreach (ZipArchiveEntry entry in achive.Entries)
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     if (entry.Name.EndsWith(".tangram"))
                     {
@@ -422,7 +422,7 @@ public partial class MainPage : ContentPage
 
                 // Second pass: the thumbnails of the copied designs are stored under the mapped
                 // names, also when a later design failed the check, so that those are shown.
-                foreach (ZipArchiveEntry entry in achive.Entries)
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     if (nameMap.Keys.Contains(entry.Name))
                     {
