@@ -308,7 +308,7 @@ public partial class CreationPage : ContentPage
         foreach (var ss in shapeInGraph)
         {
             bool inPath = IsPointInShape(ss, point.Value);
-            text1.Text = point.ToString() + " ---> " + inPath.ToString();
+            debugLabel.Text = point.ToString() + " ---> " + inPath.ToString();
 
             if (inPath)
             {
@@ -509,7 +509,7 @@ public partial class CreationPage : ContentPage
                     break;
                 case GestureStatus.Running:
                     var layoutBounds2 = graph.GetLayoutBounds(shape);
-                    text1.Text = layoutBounds2.X + "," + layoutBounds2.Y + "," + layoutBounds2.Width + "," + layoutBounds2.Height;
+                    debugLabel.Text = layoutBounds2.X + "," + layoutBounds2.Y + "," + layoutBounds2.Width + "," + layoutBounds2.Height;
                     // A drag that starts on a pool piece carries on here once the pool recognizer
                     // is cleared. On the first Running event the finger's total offset is stored
                     // and subtracted, so the piece does not jump by the distance already
@@ -580,16 +580,16 @@ public partial class CreationPage : ContentPage
 				{
 					double x1 = selectedLayoutBounds.X + selectedShapeStruct.Width / 2 + point.x;
 					double y1 = selectedLayoutBounds.Y + selectedShapeStruct.Height / 2 + point.y;
-					foreach (var eachLayout in shapeInGraph)
+					foreach (var eachShapeStruct in shapeInGraph)
 					{
-						if (eachLayout.Shape != selectedShapeStruct.Shape)
+						if (eachShapeStruct.Shape != selectedShapeStruct.Shape)
 						{
-							foreach (var pathInPath in eachLayout.paths)
+							foreach (var pathInPath in eachShapeStruct.paths)
 							{
 								foreach (var pointInPath in pathInPath)
 								{
-									double x2 = eachLayout.Shape.X + eachLayout.Width / 2 + pointInPath.x;
-									double y2 = eachLayout.Shape.Y + eachLayout.Height / 2 + pointInPath.y;
+									double x2 = eachShapeStruct.Shape.X + eachShapeStruct.Width / 2 + pointInPath.x;
+									double y2 = eachShapeStruct.Shape.Y + eachShapeStruct.Height / 2 + pointInPath.y;
 									double twoPointDis = Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1));
 									// A candidate is kept only when moving by it would not overlap
 									// any other piece, because HasIntersect tests the selected
@@ -623,11 +623,11 @@ public partial class CreationPage : ContentPage
 						double x1 = selectedLayoutBounds.X + selectedShapeStruct.Width / 2 + point.x;
 						double y1 = selectedLayoutBounds.Y + selectedShapeStruct.Height / 2 + point.y;
                         PointD currentPoint = new PointD(x1, y1);
-						foreach (var eachLayout in shapeInGraph)
+						foreach (var eachShapeStruct in shapeInGraph)
 						{
-							if (eachLayout.Shape != selectedShapeStruct.Shape)
+							if (eachShapeStruct.Shape != selectedShapeStruct.Shape)
 							{
-								foreach (var pathInPath in eachLayout.paths)
+								foreach (var pathInPath in eachShapeStruct.paths)
 								{
 									if (pathInPath.Count > 1)
 									{
@@ -638,10 +638,10 @@ public partial class CreationPage : ContentPage
 											// PointD is a struct, so these additions change only
 											// the loop copies and never the stored path. This
 											// turns local path points into board coordinates.
-											pointInPath.x += eachLayout.Shape.X + eachLayout.Width / 2;
-											pointInPath.y += eachLayout.Shape.Y + eachLayout.Height / 2;
-                                            pointInPath2.x += eachLayout.Shape.X + eachLayout.Width / 2;
-                                            pointInPath2.y += eachLayout.Shape.Y + eachLayout.Height / 2;
+											pointInPath.x += eachShapeStruct.Shape.X + eachShapeStruct.Width / 2;
+											pointInPath.y += eachShapeStruct.Shape.Y + eachShapeStruct.Height / 2;
+                                            pointInPath2.x += eachShapeStruct.Shape.X + eachShapeStruct.Width / 2;
+                                            pointInPath2.y += eachShapeStruct.Shape.Y + eachShapeStruct.Height / 2;
                                             var crossPoint = GetCrossPointInLineSegment(pointInPath, pointInPath2, currentPoint);
 											if (crossPoint!=null)
                                             {
@@ -680,16 +680,16 @@ public partial class CreationPage : ContentPage
 						point.y += selectedLayoutBounds.Y + selectedShapeStruct.Height / 2;
 						point2.x += selectedLayoutBounds.X + selectedShapeStruct.Width / 2;
 						point2.y += selectedLayoutBounds.Y + selectedShapeStruct.Height / 2;
-						foreach (var eachLayout in shapeInGraph)
+						foreach (var eachShapeStruct in shapeInGraph)
 						{
-							if (eachLayout.Shape != selectedShapeStruct.Shape)
+							if (eachShapeStruct.Shape != selectedShapeStruct.Shape)
 							{
-								foreach (var pathInPath in eachLayout.paths)
+								foreach (var pathInPath in eachShapeStruct.paths)
 								{
 									foreach (var pointInPath in pathInPath)
 									{
-										double x3 = pointInPath.x + eachLayout.Shape.X + eachLayout.Width / 2;
-										double y3 = pointInPath.y + eachLayout.Shape.Y + eachLayout.Height / 2;
+										double x3 = pointInPath.x + eachShapeStruct.Shape.X + eachShapeStruct.Width / 2;
+										double y3 = pointInPath.y + eachShapeStruct.Shape.Y + eachShapeStruct.Height / 2;
                                         PointD point3 = new PointD(x3, y3);
 										var crossPoint = GetCrossPointInLineSegment(point, point2, point3);
 										if (crossPoint!=null)
@@ -798,11 +798,11 @@ public partial class CreationPage : ContentPage
 
 	private bool HasIntersect(ShapeStruct shapeStruct, double currentX, double currentY, double deltaX, double deltaY)
     {
-		foreach (var eachLayout in shapeInGraph)
+		foreach (var eachShapeStruct in shapeInGraph)
 		{
-			if (eachLayout.Shape != shapeStruct.Shape)
+			if (eachShapeStruct.Shape != shapeStruct.Shape)
 			{
-				PathsD intersectionPath = Intersect(shapeStruct,currentX, currentY, eachLayout, deltaX, deltaY);
+				PathsD intersectionPath = Intersect(shapeStruct,currentX, currentY, eachShapeStruct, deltaX, deltaY);
 				if (intersectionPath.Count > 0)
 				{
 					return true;
@@ -816,12 +816,12 @@ public partial class CreationPage : ContentPage
 	{
 
 		PathsD unionPath = new PathsD();
-		foreach (var layout in shapeInGraph)
+		foreach (var shapeStruct in shapeInGraph)
 		{
-			double shapeCurrentX = layout.Shape.X + layout.Width / 2;
-			double shapeCurrentY = layout.Shape.Y + layout.Height / 2;
+			double shapeCurrentX = shapeStruct.Shape.X + shapeStruct.Width / 2;
+			double shapeCurrentY = shapeStruct.Shape.Y + shapeStruct.Height / 2;
 
-			PathsD transformedPath = Clipper.TranslatePaths(layout.paths, shapeCurrentX, shapeCurrentY);
+			PathsD transformedPath = Clipper.TranslatePaths(shapeStruct.paths, shapeCurrentX, shapeCurrentY);
 			unionPath = Clipper.Union(unionPath, transformedPath, Clipper2Lib.FillRule.NonZero, 0);
 		}
 		return unionPath;
@@ -844,10 +844,10 @@ public partial class CreationPage : ContentPage
             // Snaps a rotation that stopped mid-animation back down to a multiple of 45 before
             // stepping, so rotations stay on the 45 degree grid that the paths and SVG export
             // assume.
-            int ii = (int)(shape.Rotation / 45);
-            if (shape.Rotation != 45 * ii)
+            int steps = (int)(shape.Rotation / 45);
+            if (shape.Rotation != 45 * steps)
             {
-                shape.Rotation = 45 * ii;
+                shape.Rotation = 45 * steps;
             }
             // A flipped shape (RotationX 180) turns the other way on screen, so the sign of the
             // step is reversed to keep the button's direction as seen by the user.
@@ -911,10 +911,10 @@ public partial class CreationPage : ContentPage
             btnRightRotateShape.IsEnabled = false;
             var shapeStruct = CurrentShape;
 			var shape = CurrentShape.Shape;
-            int ii = (int)(shape.Rotation / 45);
-            if (shape.Rotation != 45 * ii)
+            int steps = (int)(shape.Rotation / 45);
+            if (shape.Rotation != 45 * steps)
             {
-                shape.Rotation = 45 * ii;
+                shape.Rotation = 45 * steps;
             }
 
 			if (shape.RotationX == 0)
@@ -1414,7 +1414,7 @@ public partial class CreationPage : ContentPage
 
     void ScrollView_Scrolled(Object sender, ScrolledEventArgs e)
     {
-        text1.Text = "ScrollX=" + e.ScrollX.ToString() + " ScrollY=" + e.ScrollY.ToString();
+        debugLabel.Text = "ScrollX=" + e.ScrollX.ToString() + " ScrollY=" + e.ScrollY.ToString();
 	}
 
 
@@ -1560,13 +1560,13 @@ public partial class CreationPage : ContentPage
 
     ShapeStruct Validate()
     {
-        foreach (var eachLayout in shapeInGraph)
+        foreach (var eachShapeStruct in shapeInGraph)
         {
 			// Each placed piece is tested against all others, so one overlapping piece is enough
 			// to block saving. That piece is returned so it can be selected.
-			if (HasIntersect(eachLayout, eachLayout.Shape.X, eachLayout.Shape.Y, 0,0))
+			if (HasIntersect(eachShapeStruct, eachShapeStruct.Shape.X, eachShapeStruct.Shape.Y, 0,0))
 			{
-				return eachLayout;
+				return eachShapeStruct;
 			}
 		}
 		return null;
@@ -1622,7 +1622,7 @@ public partial class CreationPage : ContentPage
 		{
 			return;
 		}
-        string newName2 = Util.GenerateTangramFileName(newName);
+        string uniqueName = Util.GenerateTangramFileName(newName);
 		string oldName = Name;
 		
 
@@ -1631,7 +1631,7 @@ public partial class CreationPage : ContentPage
 			// The design file is moved first; when that fails the rename ends and the name stays.
 			// Each companion file is then moved on its own, and failures are ignored, so a missing
 			// svg or png does not stop the others.
-			File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".tangram"), Path.Combine(GraphData.DATA_FOLDER, newName2 + ".tangram"));
+			File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".tangram"), Path.Combine(GraphData.DATA_FOLDER, uniqueName + ".tangram"));
 		}
         catch
         {
@@ -1639,31 +1639,31 @@ public partial class CreationPage : ContentPage
         }
         try
         {
-            File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".svg"), Path.Combine(GraphData.DATA_FOLDER, newName2 + ".svg"));
+            File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".svg"), Path.Combine(GraphData.DATA_FOLDER, uniqueName + ".svg"));
         }
         catch
         {
         }
         try
         {
-            File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".black.svg"), Path.Combine(GraphData.DATA_FOLDER, newName2 + ".black.svg"));
+            File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".black.svg"), Path.Combine(GraphData.DATA_FOLDER, uniqueName + ".black.svg"));
         }
         catch
         {
         }
         try
         {
-            File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".png"), Path.Combine(GraphData.DATA_FOLDER, newName2 + ".png"));
+            File.Move(Path.Combine(GraphData.DATA_FOLDER, oldName + ".png"), Path.Combine(GraphData.DATA_FOLDER, uniqueName + ".png"));
         }
         catch
         {
         }
-        Name = newName2;
+        Name = uniqueName;
 
 
 		// The already enqueued refresh action is the same object, so setting newName here updates
 		// what MainPage will see.
-		action.newName = newName2;
+		action.newName = uniqueName;
 	}
 
 	async void Save(Object sender, EventArgs e)
@@ -1812,8 +1812,8 @@ public partial class CreationPage : ContentPage
 
             VectSharp.GraphicsPath gp = new VectSharp.GraphicsPath();
 			Microsoft.Maui.Graphics.Color color = (ss.Shape.Fill as SolidColorBrush).Color;
-            color.ToRgba(out byte byte1, out byte byte2, out byte byte3, out byte byte4);
-            VectSharp.Colour vectColor = VectSharp.Colour.FromRgba(byte1, byte2, byte3, byte4);
+            color.ToRgba(out byte r, out byte g, out byte b, out byte a);
+            VectSharp.Colour vectColor = VectSharp.Colour.FromRgba(r, g, b, a);
             if (useBlackColor)
             {
                 vectColor = VectSharp.Colours.Black;

@@ -47,18 +47,18 @@ public partial class ImageViewer : ContentPage
                 bitmap = new SKBitmap((int)((svg.ViewBox.Size.Width)*4), (int)((svg.ViewBox.Size.Height)*4), false);
             else bitmap = new SKBitmap(1280, 1280, false);
         }
-        using (var surface = new SKCanvas(bitmap))
+        using (var canvas = new SKCanvas(bitmap))
         {
             // Every coordinate below is in SVG units, one unit per four pixels.
-            surface.Scale(4);
+            canvas.Scale(4);
             // SKBlendMode.Src overwrites the blank bitmap with opaque white instead of blending
             // onto it.
             if(!transparent)
-                surface.DrawColor(SKColors.White, SKBlendMode.Src);
+                canvas.DrawColor(SKColors.White, SKBlendMode.Src);
 
             if (svg.ViewBox.Size.Width > 0)
                 if (svg.ViewBox.Size.Height > 0)
-                    surface.DrawPicture(picture, new SKPoint(bitmap.Width / 8 - svg.ViewBox.Size.Width/2, bitmap.Height / 8 - svg.ViewBox.Size.Height/ 2));
+                    canvas.DrawPicture(picture, new SKPoint(bitmap.Width / 8 - svg.ViewBox.Size.Width/2, bitmap.Height / 8 - svg.ViewBox.Size.Height/ 2));
         }
 
         using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);

@@ -409,21 +409,21 @@ public class ShapeStruct
         objectPaths.Add(objectPath);
 
         PathsD res = Clipper.Difference(paths, objectPaths, FillRule.NonZero, 2);
-        PathsD res1 = new PathsD();
+        PathsD rotatedPaths = new PathsD();
         foreach (var item in res)
         {
-            List<double> x = new List<double>();
+            List<double> coordinates = new List<double>();
             foreach (var point in item)
             {
-                x.Add(point.x);
-                x.Add(point.y);
+                coordinates.Add(point.x);
+                coordinates.Add(point.y);
             }
-            var points = x.ToArray();
+            var points = coordinates.ToArray();
             Rotate(points);
             var part =  Clipper.MakePath(points);
-            res1.Add(part);
+            rotatedPaths.Add(part);
         }
-        return res1;
+        return rotatedPaths;
     }
     PathsD CreateTriangle()
     {
