@@ -1044,7 +1044,7 @@ public partial class CreationPage : ContentPage
 				}
                 if (shapePoolIndex == 1)
                 {
-					multiplier = Math.Sqrt(2);
+					multiplier = Sqrt2;
 				}
                 if (shapePoolIndex == 2)
                 {
@@ -1076,7 +1076,7 @@ public partial class CreationPage : ContentPage
 				}
                 if (shapePoolIndex == 4)
                 {
-					multiplier = Math.Sqrt(2);
+					multiplier = Sqrt2;
 				}
                 if (shapePoolIndex == 5)
                 {
@@ -1140,13 +1140,13 @@ public partial class CreationPage : ContentPage
             || shapeType == ShapeType.LeftHalfCircle|| shapeType == ShapeType.RightHalfCircle|| shapeType == ShapeType.CompositeCircle|| shapeType == ShapeType.Triangle)
         {
             // The pool is chosen by exact double equality, so callers must pass exactly 1,
-            // Math.Sqrt(2) or 2. Any other multiplier returns null, and AddToShapePool would then
+            // Sqrt2 or 2. Any other multiplier returns null, and AddToShapePool would then
             // throw.
             if (multiplier == 1)
             {
                 return modernShapePool1;
 			}
-			if (multiplier == Math.Sqrt(2))
+			if (multiplier == Sqrt2)
 			{
                 return modernShapePool2;
 			}
@@ -1162,7 +1162,7 @@ public partial class CreationPage : ContentPage
 			{
 				return classicShapePool1;
 			}
-			if (multiplier == Math.Sqrt(2))
+			if (multiplier == Sqrt2)
 			{
 				return classicShapePool2;
 			}
@@ -1281,9 +1281,9 @@ public partial class CreationPage : ContentPage
         double strokeThickness = 2;
         // The stroke scales with the piece, so thicker strokes for larger multipliers make the
         // outline look the same after Scale shrinks it.
-        if (shapeStruct.multiplier == Math.Sqrt(2))
+        if (shapeStruct.multiplier == Sqrt2)
         {
-            strokeThickness = 3 * Math.Sqrt(2);
+            strokeThickness = 3 * Sqrt2;
         }
         else if (shapeStruct.multiplier == 2)
         {
