@@ -92,13 +92,6 @@ public partial class CreationPage : ContentPage
             MainPage.refreshQueue.Enqueue(action);
         }
         
-        List<string> list = new List<string>();
-        list.Add("Modern Small");
-        list.Add("Modern Medium");
-        list.Add("Modern Large");
-        list.Add("Classic Small");
-        list.Add("Classic Medium");
-        list.Add("Classic Large");
         currentShapePoolIndex = 0;
         shapeSetButton.Text = Util.LOC("Modern");
         shapeSizeButton.Text = Util.LOC("Small");
@@ -792,8 +785,7 @@ public partial class CreationPage : ContentPage
 		// Intersect is called with precision 0, so coordinates are rounded to whole units.
 		// Overlaps that touch within rounding therefore count as no intersection, which lets
 		// pieces sit edge to edge after a snap.
-		PathsD intersectionPath = Clipper.Intersect(transformedPath1, transformedPath2, Clipper2Lib.FillRule.NonZero, 0);
-		return intersectionPath;
+		return Clipper.Intersect(transformedPath1, transformedPath2, Clipper2Lib.FillRule.NonZero, 0);
 	}
 
 	private bool HasIntersect(ShapeStruct shapeStruct, double currentX, double currentY, double deltaX, double deltaY)
@@ -854,7 +846,7 @@ public partial class CreationPage : ContentPage
             if (shape.RotationX == 0)
             {
                 var newDegree = shape.Rotation - 45;
-                var task = shape.RotateTo(newDegree, 250).ContinueWith((t) => {
+                shape.RotateTo(newDegree, 250).ContinueWith((t) => {
                     // Rotation is reset after a full turn so it stays within minus 360 to 360.
                     // This does not change the look.
                     if (newDegree == -360)
@@ -876,7 +868,7 @@ public partial class CreationPage : ContentPage
             else if (shape.RotationX == 180)
             {
 				var newDegree = shape.Rotation + 45;
-				var task = shape.RotateTo(newDegree, 250).ContinueWith((t) => {
+				shape.RotateTo(newDegree, 250).ContinueWith((t) => {
 					if (newDegree == 360)
 					{
 						shape.Rotation = 0;
@@ -920,7 +912,7 @@ public partial class CreationPage : ContentPage
 			if (shape.RotationX == 0)
             {
 				var newDegree = shape.Rotation + 45;
-				var task = shape.RotateTo(newDegree, 250).ContinueWith((t) => {
+				shape.RotateTo(newDegree, 250).ContinueWith((t) => {
 					if (newDegree == 360)
 					{
 						shape.Rotation = 0;
@@ -937,7 +929,7 @@ public partial class CreationPage : ContentPage
             else if (shape.RotationX == 180)
             {
 				var newDegree = shape.Rotation - 45;
-				var task = shape.RotateTo(newDegree, 250).ContinueWith((t) => {
+				shape.RotateTo(newDegree, 250).ContinueWith((t) => {
 					if (newDegree == -360)
 					{
 						shape.Rotation = 0;
@@ -974,7 +966,7 @@ public partial class CreationPage : ContentPage
 
             if (shape.RotationX == 0)
             {
-				var task = shape.RotateXTo(180, 250).ContinueWith((t) => {
+				shape.RotateXTo(180, 250).ContinueWith((t) => {
 					shape.RotationX = 180;
 					shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
@@ -986,7 +978,7 @@ public partial class CreationPage : ContentPage
 			}
             else if (shape.RotationX == 180)
             {
-				var task = shape.RotateXTo(0, 250).ContinueWith((t) => {
+				shape.RotateXTo(0, 250).ContinueWith((t) => {
 					shape.RotationX = 0;
 					shapeStruct.Rotate();
                     MainThread.InvokeOnMainThreadAsync(() => {
@@ -1195,7 +1187,7 @@ public partial class CreationPage : ContentPage
 
         // The tray is anchored to the visible bottom, but never lower than the 1280 board. When
         // the screen is shorter, safeAreaHeight becomes the screen height.
-        double screenHeight = (absoluteLayout.Height);
+        double screenHeight = absoluteLayout.Height;
         double safeAreaHeight = 1280;
         if ((screenHeight - safeAreaHeight) < 0)
         {
@@ -1325,7 +1317,7 @@ public partial class CreationPage : ContentPage
     void UpdateShapeContainerPosition(double scrollX, double scrollY)
     {
         
-			double screenHeight = (absoluteLayout.Height);
+			double screenHeight = absoluteLayout.Height;
 			double safeAreaHeight = 1280;
 			if ((screenHeight - safeAreaHeight) < 0)
 			{
@@ -1453,8 +1445,6 @@ public partial class CreationPage : ContentPage
                Clipper.Intersect(shapeStruct.paths, tapPath, 
 	                          Clipper2Lib.FillRule.NonZero, 2);
 
-
-			var all = intersectionPath.ToString();
 
 			return intersectionPath.Count != 0;
 		}
@@ -1762,8 +1752,6 @@ public partial class CreationPage : ContentPage
 
     void SaveSvg(bool useBlackColor = false)
     {
-        double tan22 = Math.Tan(22.5 / 180 * Math.PI);
-        double cot22 = 1 / Math.Tan(22.5 / 180 * Math.PI);
         VectSharp.Page p = new VectSharp.Page(1280, 1280);
 
 		VectSharp.Graphics graphics = p.Graphics;
@@ -1805,8 +1793,6 @@ public partial class CreationPage : ContentPage
         copyOfShapeInGraph.Reverse();
 		foreach (var ss in copyOfShapeInGraph)
         {
-            double x = ss.Shape.X;
-            double y = ss.Shape.Y;
             double dX = ss.Shape.X + ss.Width / 2;
             double dY = ss.Shape.Y + ss.Height / 2;
 

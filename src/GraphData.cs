@@ -30,8 +30,7 @@ namespace Tangram;
         byte[] json = new byte[memoryStream.Length];
         memoryStream.Position = 0;
         memoryStream.Read(json, 0, (int) memoryStream.Length);
-        string jsonString = Encoding.UTF8.GetString(json);
-        return jsonString;
+        return Encoding.UTF8.GetString(json);
     }
 
     public static GraphData fromJson(string json)
@@ -40,8 +39,7 @@ namespace Tangram;
         // The string is read back as UTF-8, matching the encoding toJson uses.
         MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(json));
         memoryStream.Position = 0;
-        object result = serializer.ReadObject(memoryStream);
-        return (GraphData)result;
+        return (GraphData)serializer.ReadObject(memoryStream);
     }
 
     public static GraphData Construct(List<ShapeStruct> shapeInGraph)

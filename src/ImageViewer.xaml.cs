@@ -44,7 +44,7 @@ public partial class ImageViewer : ContentPage
         {
             bitmap.Dispose();
             if (svg.ViewBox.Size.Width > 0 && svg.ViewBox.Size.Height > 0)
-                bitmap = new SKBitmap((int)((svg.ViewBox.Size.Width)*4), (int)((svg.ViewBox.Size.Height)*4), false);
+                bitmap = new SKBitmap((int)(svg.ViewBox.Size.Width*4), (int)(svg.ViewBox.Size.Height*4), false);
             else bitmap = new SKBitmap(1280, 1280, false);
         }
         using (var canvas = new SKCanvas(bitmap))

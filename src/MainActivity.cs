@@ -31,7 +31,7 @@ public class MainActivity : MauiAppCompatActivity
 		// Register
 		MessagingCenter.Subscribe<object>(this, "Register", d =>
 		{
-			var res = RegToWx();
+			RegToWx();
 		});
 		MessagingCenter.Subscribe<object>(this, "Login", d =>
 		{
@@ -40,7 +40,7 @@ public class MainActivity : MauiAppCompatActivity
 			var req = new SendAuth.Req();
 			req.Scope = "snsapi_userinfo";
 			req.State = "wechat_login";
-			var send = wxAPI.SendReq(req);
+			wxAPI.SendReq(req);
 		});
 		MessagingCenter.Subscribe<object>(this, "Purchase", d =>
 		{

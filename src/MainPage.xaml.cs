@@ -147,7 +147,7 @@ public partial class MainPage : ContentPage
                                 }
                                 string PNG_PATH = Path.Combine(GraphData.DATA_FOLDER, FILE_NAME + ".png");
 
-                                foreach (var subItem in ((border.Content as VerticalStackLayout)).Children)
+                                foreach (var subItem in (border.Content as VerticalStackLayout).Children)
                                 {
                                     if (subItem is Image image && File.Exists(PNG_PATH))
                                     {

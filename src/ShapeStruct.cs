@@ -367,8 +367,7 @@ public class ShapeStruct
         PathsD paths = new PathsD();
         paths.Add(path);
         // Result precision of 2 decimal places.
-        PathsD res = Clipper.Difference(objectPaths,paths, FillRule.NonZero, 2);
-        return res;
+        return Clipper.Difference(objectPaths,paths, FillRule.NonZero, 2);
     }
     PathsD CreateRightHalfCircle()
     {
@@ -384,8 +383,7 @@ public class ShapeStruct
         PathsD paths = new PathsD();
         paths.Add(path);
         // Intersecting with the same square keeps the right half instead.
-        PathsD res = Clipper.Intersect(objectPaths, paths, FillRule.NonZero, 2);
-        return res;
+        return Clipper.Intersect(objectPaths, paths, FillRule.NonZero, 2);
     }
     PathsD CreateCompositeCircle()
     {

@@ -19,12 +19,11 @@ namespace Tangram.Platforms.Android
 
             //Init WeChat functions
             wxAPI = WXAPIFactory.CreateWXAPI(activity, appId, true);
-            bool isWechatInstalled = wxAPI.IsWXAppInstalled;
             // Registration must happen before any SendReq call below.
-            bool registerResult = wxAPI.RegisterApp(appId);
+            wxAPI.RegisterApp(appId);
             // Passing this makes the SDK deliver results for the launching intent to OnReq and
             // OnResp.
-            var intentResult = wxAPI.HandleIntent(Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.Intent, this);
+            wxAPI.HandleIntent(Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.Intent, this);
         }
 
 
@@ -52,7 +51,7 @@ namespace Tangram.Platforms.Android
             wReq.Scope = "snsapi_userinfo";
             // The SDK returns this value unchanged in the login response.
             wReq.State = "123";
-            bool result = wxAPI.SendReq(wReq);
+            wxAPI.SendReq(wReq);
         }
 
         public void LaunchMiniProgram()
@@ -74,7 +73,6 @@ namespace Tangram.Platforms.Android
 
         public void OnResp(BaseResp p0)
         {
-            var code = p0.TheErrCode;
         }
     }
 }
