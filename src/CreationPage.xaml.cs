@@ -350,8 +350,8 @@ public partial class CreationPage : ContentPage
     /// </summary>
     private double RotateY(double degree, double degreeX, double x, double y)
     {
-        double delta1 = y * Math.Cos(degree / 180 * Math.PI) + x * Math.Sin(degree / 180 * Math.PI);
-        return delta1 * Math.Cos(degreeX / 180 * Math.PI);
+        double rotatedY = y * Math.Cos(degree / 180 * Math.PI) + x * Math.Sin(degree / 180 * Math.PI);
+        return rotatedY * Math.Cos(degreeX / 180 * Math.PI);
     }
 
     private ShapeStruct GetShapeStructFromShape(Shape shape)
@@ -501,8 +501,8 @@ public partial class CreationPage : ContentPage
                     Saved = false;
                     break;
                 case GestureStatus.Running:
-                    var layoutBounds2 = graph.GetLayoutBounds(shape);
-                    debugLabel.Text = layoutBounds2.X + "," + layoutBounds2.Y + "," + layoutBounds2.Width + "," + layoutBounds2.Height;
+                    var currentBounds = graph.GetLayoutBounds(shape);
+                    debugLabel.Text = currentBounds.X + "," + currentBounds.Y + "," + currentBounds.Width + "," + currentBounds.Height;
                     // A drag that starts on a pool piece carries on here once the pool recognizer
                     // is cleared. On the first Running event the finger's total offset is stored
                     // and subtracted, so the piece does not jump by the distance already
@@ -511,7 +511,7 @@ public partial class CreationPage : ContentPage
                     {
                         offsetTotalX = e.TotalX;
                         offsetTotalY = e.TotalY;
-                        offsetTotalY += layoutBounds2.Height;
+                        offsetTotalY += currentBounds.Height;
                     }
 
                     double x = startX + e.TotalX - offsetTotalX;
@@ -521,18 +521,18 @@ public partial class CreationPage : ContentPage
                     {
                         x = 0;
                     }
-                    if (x + layoutBounds2.Width > graph.WidthRequest)
+                    if (x + currentBounds.Width > graph.WidthRequest)
                     {
-                        x = graph.WidthRequest - layoutBounds2.Width;
+                        x = graph.WidthRequest - currentBounds.Width;
                     }
 
 					if (y < 0)
 					{
 						y = 0;
 					}
-					if (y + layoutBounds2.Height > graph.WidthRequest)
+					if (y + currentBounds.Height > graph.WidthRequest)
 					{
-						y = graph.WidthRequest - layoutBounds2.Height;
+						y = graph.WidthRequest - currentBounds.Height;
 					}
 					graph.SetLayoutBounds(shape, new Rect(x, y, CurrentShape.Width, CurrentShape.Height));
 
