@@ -39,14 +39,14 @@ public partial class ImageViewer : ContentPage
         var picture = svg.Load(svgFileName);
         // Without fit the canvas is always 5120 square; with fit it is the view box times four,
         // for example 300 by 200 gives 1200 by 800, or 1280 square when the view box has no size.
-        var bitmap = new SKBitmap(5120, 5120, false);
+        SKBitmap bitmap;
         if (fit)
         {
-            bitmap.Dispose();
             if (svg.ViewBox.Size.Width > 0 && svg.ViewBox.Size.Height > 0)
                 bitmap = new SKBitmap((int)(svg.ViewBox.Size.Width*4), (int)(svg.ViewBox.Size.Height*4), false);
             else bitmap = new SKBitmap(1280, 1280, false);
         }
+        else bitmap = new SKBitmap(5120, 5120, false);
         using (var canvas = new SKCanvas(bitmap))
         {
             // Every coordinate below is in SVG units, one unit per four pixels.
